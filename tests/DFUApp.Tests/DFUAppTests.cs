@@ -9,14 +9,14 @@ namespace DFUApp.Tests
     // Runs DFUApp.exe as the README does, on a simulated pad in a fresh folder.
     public class DFUAppTests
     {
-        const string Mouse = @"USB\VID_046D&PID_C077\5&2D1A&0&1";
-        const string Pad = @"USB\VID_04DF&PID_0038\0001", BootLoader = @"USB\VID_03EB&PID_2FF8\0001";
+        internal const string Mouse = @"USB\VID_046D&PID_C077\5&2D1A&0&1";
+        internal const string Pad = @"USB\VID_04DF&PID_0038\0001", BootLoader = @"USB\VID_03EB&PID_2FF8\0001";
 
-        static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+        internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         static readonly string AppDir = Path.Combine(Root, "src/DFUApp/bin",
             new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
 
-        static string NewPad(params string[] usb)
+        internal static string NewPad(params string[] usb)
         {
             string pad = Path.Combine(Path.GetTempPath(), "pad-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(pad);
