@@ -40,7 +40,7 @@ namespace System.Management
 
     public class ManagementBaseObject
     {
-        public ManagementBaseObject(string name, object value)
+        internal ManagementBaseObject(string name, object value)
         {
             Properties = new Dictionary<string, PropertyData> { { name, new PropertyData { Value = value } } };
         }
@@ -50,7 +50,7 @@ namespace System.Management
     // A Win32_PnPEntity, named by its WMI path.
     public class ManagementObject : ManagementBaseObject
     {
-        public ManagementObject(string deviceId) : base("DeviceID", deviceId) { }
+        internal ManagementObject(string deviceId) : base("DeviceID", deviceId) { }
 
         public override string ToString()
         {
