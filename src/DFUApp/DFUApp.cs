@@ -145,7 +145,14 @@ namespace DFUApp
         public FWUpgrade(DFUApp dfu)
         {
             m_dfu = dfu;
-            vis = new ePadVision();
+            try
+            {
+                vis = new ePadVision();
+            }
+            catch (Exception)
+            {
+                // the component is not installed: vis stays null and Upgrade() says so
+            }
         }
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
@@ -196,6 +203,7 @@ namespace DFUApp
                 }
                 catch (ePadException)
                 {
+                    vis.Close();
                     m_dfu.label2.Text = "Failed to set Firmware Upgrade Flag.";
                     Application.DoEvents();
                     Thread.Sleep(3000);
@@ -210,6 +218,7 @@ namespace DFUApp
                 }
                 catch (ePadException)
                 {
+                    vis.Close();
                     m_dfu.label2.Text = "Failed to reboot the device.";
                     Application.DoEvents();
                     Thread.Sleep(3000);
