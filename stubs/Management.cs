@@ -38,7 +38,7 @@ namespace System.Management
         public object Value { get; set; }
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : ComponentModel.Component
     {
         internal ManagementBaseObject(string name, object value)
         {
@@ -59,9 +59,12 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : List<ManagementObject> { }
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose() { Clear(); }
+    }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : ComponentModel.Component
     {
         private readonly ObjectQuery query;
 

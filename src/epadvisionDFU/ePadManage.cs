@@ -275,12 +275,15 @@ namespace epadvisionDFU
             foreach (ManagementObject mgtobj in ObjCollection)
             {
                 string str = mgtobj.ToString();
+                mgtobj.Dispose();
                 if (str.Contains(targetStr))
                 {
                     bl = true;
                     break;
                 }
             }
+            ObjCollection.Dispose();
+            ObjSearcher.Dispose();
 
             return bl;
         }
@@ -297,6 +300,7 @@ namespace epadvisionDFU
             proc.StartInfo = si;
             proc.Start();
             string loutput = proc.StandardOutput.ReadToEnd();
+            proc.Dispose();
             bool bl = false;
             if (loutput.Contains("USB\\VID_03EB&PID_2FF8"))
             {
@@ -316,6 +320,7 @@ namespace epadvisionDFU
             proc.StartInfo = si;
             proc.Start();
             string loutput = proc.StandardOutput.ReadToEnd();
+            proc.Dispose();
             bool bl = false;
             if (loutput.Contains("successfully"))
             {
