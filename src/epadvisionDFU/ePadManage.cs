@@ -139,7 +139,7 @@ namespace epadvisionDFU
             set { ePadManage.stopflag = value; }
         }
 
-        public void AddInsetUSBHandler()
+        public void AddInsertUSBHandler()
         {
             WqlEventQuery q;
             ManagementScope scope = new ManagementScope("root\\CIMV2");
@@ -245,7 +245,7 @@ namespace epadvisionDFU
                 }
                 if (!bl)
                 {
-                    bl = AddCertToTrsutPublisher();
+                    bl = AddCertToTrustedPublisher();
                     bool flag = AtmelDFUDriverinst();
                     if (flag)
                     {
@@ -309,7 +309,7 @@ namespace epadvisionDFU
             return bl;
         }
 
-        public bool AddCertToTrsutPublisher()
+        public bool AddCertToTrustedPublisher()
         {
             string tempstr = "certutil -addstore \"TrustedPublisher\" atmel_driver.cer";
             ProcessStartInfo si = new ProcessStartInfo("cmd", "/c " + tempstr);

@@ -22,12 +22,12 @@ namespace DFUApp.Tests
         }
 
         [Fact]
-        public void AddInsetUSBHandler_SetsAtmelEventWhenTheBootLoaderArrives()
+        public void AddInsertUSBHandler_SetsAtmelEventWhenTheBootLoaderArrives()
         {
             string usb = PlugIn(Mouse);
             var manage = new ePadManage(0x2FF8, 1003);
             ePadManage.Stopflag = true;
-            manage.AddInsetUSBHandler();
+            manage.AddInsertUSBHandler();
             File.AppendAllLines(usb, new[] { Pad });
             Assert.False(ePadManage.atmelEvent.WaitOne(7000));
             File.AppendAllLines(usb, new[] { BootLoader });
