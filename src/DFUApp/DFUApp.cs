@@ -184,7 +184,7 @@ namespace DFUApp
                     string devserial = vis.SerialNumber;
                     m_dfu.label2.Text = "Device found: SN#"+devserial;
                     Application.DoEvents();
-                    sn = (devserial.Remove(0, 12));
+                    sn = devserial.Remove(0, 12);
                     Thread.Sleep(1000);
                 }
                 catch (ePadException)
@@ -536,7 +536,7 @@ namespace DFUApp
         {
             while (!ThrdStop)
             {
-                int percent = ispGetTaskCompletionPercent();
+                ispGetTaskCompletionPercent();
                 Thread.Sleep(200);    
             }
 

@@ -61,13 +61,7 @@ namespace epadvisionDFU
             int Flags = 0x14; // DRIVER_PACKAGE_FORCE | DRIVER_PACKAGE_LEGACY_MODE
             bool pNeedReboot = false;
             int installRet = DriverPackageInstall(infPath, Flags, IntPtr.Zero, ref pNeedReboot);
-            string str = string.Format("DriverPackageInstall return = {0:x8}", installRet);
-            bool flag = false;
-            if (installRet == ERROR_SUCCESS)
-            {
-                flag = true;
-            }
-            return flag;
+            return installRet == ERROR_SUCCESS;
         }
         
         public static bool AtmelDFUDriverinstQuery()
@@ -86,12 +80,7 @@ namespace epadvisionDFU
                 destInfPath = destInfPath.PadLeft(bufferSize - 1);
                 qresult = DriverPackageGetPath(infPath, destInfPath, ref bufferSize);
             }
-            bool flag = false;
-            if (qresult == ERROR_SUCCESS)
-            {
-                flag = true;
-            }
-            return flag;
+            return qresult == ERROR_SUCCESS;
         }
 
         public void monitor()
@@ -301,12 +290,7 @@ namespace epadvisionDFU
             proc.Start();
             string loutput = proc.StandardOutput.ReadToEnd();
             proc.Dispose();
-            bool bl = false;
-            if (loutput.Contains("USB\\VID_03EB&PID_2FF8"))
-            {
-                bl = true;
-            }
-            return bl;
+            return loutput.Contains("USB\\VID_03EB&PID_2FF8");
         }
 
         public bool AddCertToTrustedPublisher()
@@ -321,12 +305,7 @@ namespace epadvisionDFU
             proc.Start();
             string loutput = proc.StandardOutput.ReadToEnd();
             proc.Dispose();
-            bool bl = false;
-            if (loutput.Contains("successfully"))
-            {
-                bl = true;
-            }
-            return bl;
+            return loutput.Contains("successfully");
         }
 
        
